@@ -9,6 +9,5 @@ internal static class ApplicationConfiguration {
     public static void Initialize() {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -24,6 +24,8 @@ internal sealed record GameManifest(
     [property: JsonPropertyName("features")] FeatureInfo Features,
     [property: JsonPropertyName("diagnostics")] DiagnosticsInfo Diagnostics);
 
+internal sealed record PlatformInfo([property: JsonPropertyName("appId")] string AppId, [property: JsonPropertyName("workshopAppId")] string WorkshopAppId);
+
 internal sealed record LaunchInfo([property: JsonPropertyName("mode")] string Mode, [property: JsonPropertyName("steamUri")] string SteamUri);
 
 /// <summary>

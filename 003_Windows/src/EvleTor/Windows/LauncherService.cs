@@ -67,9 +67,9 @@ internal sealed class LauncherService
     {
         if (string.IsNullOrWhiteSpace(gameDirectory)) throw new InvalidOperationException("Project Zomboid não foi localizado.");
         if (System.Diagnostics.Process.GetProcessesByName("ProjectZomboid64").Length > 0) throw new InvalidOperationException("Feche o jogo antes de alterar a memória.");
-        // Megabytes of memory the GC sees as available, compared against the manifest's exclusive
+        // Megabytes of physical memory on the machine, compared against the manifest's exclusive
         // lower bound below.
-        var total = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024 / 1024;
+        var total = (long)(new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory / 1024 / 1024);
         var requested = manifest.Features.JavaMemory.DefaultMaxMb;
         if (total <= manifest.Features.JavaMemory.MinTotalRamMbExclusive) throw new InvalidOperationException($"O computador precisa ter mais de {manifest.Features.JavaMemory.MinTotalRamMbExclusive / 1024} GB disponíveis para configurar {requested / 1024} GB.");
         // Any of these variables would inject JVM options that override or conflict with the Xmx
@@ -212,7 +212,7 @@ internal sealed class LauncherService
     /// <summary>
     /// Replaces the profile path before the user name, since the name is usually part of that path.
     /// </summary>
-    private static string Sanitize(string value) => value.Replace(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "%USERPROFILE%", StringComparison.OrdinalIgnoreCase).Replace(Environment.UserName, "%USERNAME%", StringComparison.OrdinalIgnoreCase);
+    private static string Sanitize(string value) => System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(value, System.Text.RegularExpressions.Regex.Escape(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)), "%USERPROFILE%", System.Text.RegularExpressions.RegexOptions.IgnoreCase), System.Text.RegularExpressions.Regex.Escape(Environment.UserName), "%USERNAME%", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 }
 
 internal static class SteamDiscovery
