@@ -21,8 +21,7 @@ internal sealed class LauncherService
     }
 
     /// <summary>
-    /// Falls back to the on-disk cache per stage; once the catalog came from cache, manifest
-    /// failures are not caught and propagate to the caller.
+    /// Falls back to the on-disk cache per stage; a failure with no cache propagates to the caller.
     /// </summary>
     public async Task<LauncherState> InspectAsync(CancellationToken cancellationToken)
     {
@@ -43,7 +42,7 @@ internal sealed class LauncherService
             var contentUri = new Uri(game.ManifestUrl, manifest.Content.Manifest);
             content = await DownloadJsonAsync<WorkshopDocument>(contentUri, "project-zomboid-content.json", cancellationToken);
         }
-        catch (Exception ex) when (!usedCache)
+        catch (Exception ex)
         {
             Log("Falha no manifesto remoto, tentando cache: " + ex.Message);
             manifest = LoadCache<GameManifest>("project-zomboid-manifest.json");
