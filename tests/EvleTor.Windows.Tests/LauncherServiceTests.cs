@@ -136,9 +136,10 @@ public sealed class LauncherServiceTests : IDisposable
                 Assert.Contains("%USERPROFILE%", text);
                 Assert.DoesNotContain(profile, text);
             }
-            using (var archive = ZipFile.OpenRead(service.BuildDiagnostics(null, false)))
+            var withoutLogs = service.BuildDiagnostics(null, false);
+            Assert.StartsWith(Path.Combine(StateRoot, "Diagnostics"), withoutLogs);
+            using (var archive = ZipFile.OpenRead(withoutLogs))
                 Assert.Equal(new[] { "report.json", "launcher.log" }, archive.Entries.Select(x => x.FullName));
-            Assert.StartsWith(Path.Combine(StateRoot, "Diagnostics"), service.BuildDiagnostics(null, false));
         }
         finally
         {
