@@ -221,8 +221,8 @@ internal static class SteamDiscovery
         var roots = new List<string>();
         // Current-user SteamPath, then the 64-bit-registry machine path, then the default folder;
         // Add drops missing and duplicate entries.
-        Add(roots, Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath") as string);
-        Add(roots, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam")?.GetValue("InstallPath") as string);
+        using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")) Add(roots, key?.GetValue("SteamPath") as string);
+        using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam")) Add(roots, key?.GetValue("InstallPath") as string);
         Add(roots, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam"));
         // Iterates a snapshot because library paths found in the VDF are appended to roots during
         // the loop.
