@@ -1,13 +1,3 @@
-using Microsoft.Win32;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Drawing.Drawing2D;
-using System.Text.Json.Serialization;
-
-[assembly: System.Runtime.Versioning.SupportedOSPlatform("windows")]
-
 namespace EvleTor.Windows;
 
 /// <summary>
