@@ -76,7 +76,7 @@ public class Form1 : Form
         List<WorkshopState> pending = current.Workshops.Where(item => item.Status != "Instalado").ToList();
         lblCatalog.Text = $"Catálogo: v{current.Catalog.CatalogVersion} / {current.Catalog.Channel}" + (current.UsedCache ? " (cache offline)" : " (online)");
         lblGame.Text = current.GameDirectory == null ? "Jogo: não localizado" : "Jogo: Project Zomboid localizado";
-        lblServer.Text = $"Servidor: play.server.example:16261";
+        lblServer.Text = "Servidor: play.server.example:16261";
         lblMods.Text = $"Mods: {installed}/{current.Workshops.Count} Workshops · {current.Manifest.Content.ExpectedModIdCount} Mod IDs";
         // Maximum is kept at 1 or more so an empty Workshop list still gives a valid bar; for
         // example 0 of 0 shows an empty bar rather than failing.

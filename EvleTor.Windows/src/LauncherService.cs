@@ -83,11 +83,11 @@ internal sealed class LauncherService
         if (!text.Contains("zombie.gameStates.MainScreenState", StringComparison.Ordinal)) throw new InvalidDataException("O JSON não corresponde ao executável principal do Project Zomboid.");
         // Reads the first Xms only, normalising gigabytes to megabytes, e.g. "-Xms2g" gives 2048;
         // a larger Xms than the new Xmx would stop the JVM from starting.
-        var max = System.Text.RegularExpressions.Regex.Match(text, @"-Xms(?<value>\d+)(?<unit>[mMgG])");
-        if (max.Success)
+        var xms = System.Text.RegularExpressions.Regex.Match(text, @"-Xms(?<value>\d+)(?<unit>[mMgG])");
+        if (xms.Success)
         {
-            var minMb = int.Parse(max.Groups["value"].Value);
-            if (char.ToLowerInvariant(max.Groups["unit"].Value[0]) == 'g') minMb *= 1024;
+            var minMb = int.Parse(xms.Groups["value"].Value);
+            if (char.ToLowerInvariant(xms.Groups["unit"].Value[0]) == 'g') minMb *= 1024;
             if (minMb > requested) throw new InvalidDataException("Xms é maior que o Xmx solicitado.");
         }
         var regex = new System.Text.RegularExpressions.Regex(@"-Xmx\d+[mMgG]");
@@ -230,8 +230,8 @@ internal static class SteamDiscovery
         {
             var file = Path.Combine(root, "steamapps", "libraryfolders.vdf");
             if (!File.Exists(file)) continue;
-            foreach (System.Text.RegularExpressions.Match it in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"\""path\""\s+\""(?<path>[^\""]+)\"""))
-                Add(roots, it.Groups["path"].Value.Replace(@"\\", @"\"));
+            foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"\""path\""\s+\""(?<path>[^\""]+)\"""))
+                Add(roots, match.Groups["path"].Value.Replace(@"\\", @"\"));
         }
         return roots;
     }
